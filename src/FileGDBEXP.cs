@@ -120,9 +120,9 @@ class FileGDBEXP
                         break;
                 }
 
-                // The name is "DEL" plus a second-resolution timestamp and a random number below
-                // 99, so two layers made in the same second can collide on the same name.
-                string DeleteName = "DEL" + DateTimeKey();
+                // The name is "DEL" plus a second-resolution timestamp and the count of names kept
+                // so far, so no two layers of a run share it.
+                string DeleteName = "DEL" + DateTimeKey(DeletedName.Count.ToString());
 
                 // A throwaway table is created only to obtain a full definition document from the
                 // API; it is always given a point shape field and is dropped after all layers are
@@ -206,7 +206,7 @@ class FileGDBEXP
                             short numParts = 1;
                             int[] parts = LineGeom.Parts;
                             for (int part_i = 0; part_i < numParts; ++part_i)
-                                parts[part_i] = 1;
+                                parts[part_i] = 0;
                             LineGeom.Parts = parts;
                             LineGeom.CalculateExtent();
 
@@ -244,7 +244,7 @@ class FileGDBEXP
                             short numParts = 1;
                             int[] parts = PolyGeom.Parts;
                             for (int part_i = 0; part_i < numParts; ++part_i)
-                                parts[part_i] = 1;
+                                parts[part_i] = 0;
                             PolyGeom.Parts = parts;
                             PolyGeom.CalculateExtent();
 
