@@ -50,7 +50,7 @@ namespace Esri.FileGDB
             XElement fields = new XElement("Fields");
             foreach (FieldDef fd in fieldDefs)
                 fields.Add(new XElement("Field", new XElement("Name", fd.Name), new XElement("Type", fd.Type), new XElement("Length", fd.Length),
-                    fd.Type == FieldType.fieldTypeGeometry ? new XElement("GeometryType", "esriGeometry" + fd.geometryDef.geometryType.ToString().Substring(12)) : null));
+                    fd.Type == FieldType.fieldTypeGeometry ? new XElement("GeometryType", fd.geometryDef.geometryType.ToString().Replace("geometryType", "esriGeometry")) : null));
             return CreateTable(new XElement("DETable", new XElement("Name", name), new XElement("ConfigurationKeyword", configKeyword), fields).ToString());
         }
 
