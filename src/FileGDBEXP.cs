@@ -131,6 +131,7 @@ class FileGDBEXP
 
                 // Editing the generated Table by the API
                 string DefOrig = table.Definition;
+                table.Close();
                 // The API fills in its own geometry type and uses the temporary table name; the
                 // definition text is patched so the second table gets the real shape type and the
                 // layer's name. The offset 14 is the length of "<GeometryType>". Replace swaps
@@ -314,16 +315,14 @@ class FileGDBEXP
     {
         foreach (DataColumn VarCol in DatRow.Table.Columns)
         {
-            // Columns ending in "_" are also skipped here, a stricter test than the one used when
-            // building fields.
-            if (!VarCol.ColumnName.StartsWith("_") && !VarCol.ColumnName.EndsWith("_"))
+            // The same test as the one used when building fields.
+            if (!VarCol.ColumnName.StartsWith("_"))
             {
                 switch (VarCol.DataType.ToString())
                 {
                     case "System.Double":                        
                         object AssignO = DatRow[VarCol.ColumnName];
-                        // Only doubles map null to 0.0; a null in the other types makes the
-                        // Convert call throw.
+                        // A null in a number column is written as 0.
                         if (!Convert.IsDBNull(AssignO))
                         {
                             GeoRow.SetDouble(VarCol.ColumnName, Convert.ToDouble(DatRow[VarCol.ColumnName]));
@@ -334,13 +333,13 @@ class FileGDBEXP
                         }
                         break;
                     case "System.Int16":
-                        GeoRow.SetShort(VarCol.ColumnName, Convert.ToInt16(DatRow[VarCol.ColumnName]));
+                        GeoRow.SetShort(VarCol.ColumnName, Convert.IsDBNull(DatRow[VarCol.ColumnName]) ? (short)0 : Convert.ToInt16(DatRow[VarCol.ColumnName]));
                         break;
                     case "System.Int32":
-                        GeoRow.SetInteger(VarCol.ColumnName, Convert.ToInt32(DatRow[VarCol.ColumnName]));
+                        GeoRow.SetInteger(VarCol.ColumnName, Convert.IsDBNull(DatRow[VarCol.ColumnName]) ? 0 : Convert.ToInt32(DatRow[VarCol.ColumnName]));
                         break;
                     case "System.Single":
-                        GeoRow.SetFloat(VarCol.ColumnName, Convert.ToSingle(DatRow[VarCol.ColumnName]));
+                        GeoRow.SetFloat(VarCol.ColumnName, Convert.IsDBNull(DatRow[VarCol.ColumnName]) ? 0f : Convert.ToSingle(DatRow[VarCol.ColumnName]));
                         break;
                     case "System.String":
                         GeoRow.SetString(VarCol.ColumnName, Convert.ToString(DatRow[VarCol.ColumnName]));

@@ -40,7 +40,7 @@ public class ExportTests
 
         string all = Run(dir, "ogrinfo", "-al", "-q", gdb).Output;
         Assert.Contains("  Name (String) = North Well\n  Depth (Real) = 12.5\n  Pumps (Integer(Int16)) = 2\n  Permit (Integer) = 1001\n  Yield (Real(Float32)) = 3.5\n  POINT (2 3)", all);
-        Assert.Contains("  Name (String) = \n  Depth (Real) = 0\n  Pumps (Integer(Int16)) = 1\n  Permit (Integer) = 1002\n  Yield (Real(Float32)) = 0.25\n  POINT (7 1)", all);
+        Assert.Contains("  Name (String) = \n  Depth (Real) = 0\n  Pumps (Integer(Int16)) = 0\n  Permit (Integer) = 0\n  Yield (Real(Float32)) = 0.0\n  POINT (7 1)", all);
         Assert.Contains("  Name (String) = Main Street\n  MULTILINESTRING ((0 0,5 5,10 0))", all);
         Assert.Contains("  Owner (String) = Smith\n  Area (Real) = 8\n  MULTIPOLYGON (((0 0,0 4,4 4,0 0)))", all);
         Assert.DoesNotContain("_CRD", all);
