@@ -15,14 +15,14 @@ class FileGDBEXP
             DateTime StartTime = DateTime.Now;   
             Console.Write("DS> Writing Content ... ");
             
-            string XMLIN = args[0];
+            string DSName = args[0];
             string gdbname = args[1];
             DataSet ds = new DataSet();
-            string XSDIN = XMLIN + ".xsd";
-            string XMLOU = XMLIN + ".xml";
+            string XSDIN = DSName + ".xsd";
+            string XMLIN = DSName + ".xml";
 
             ds.ReadXmlSchema(XSDIN);
-            ds.ReadXml(XMLOU);
+            ds.ReadXml(XMLIN);
             
             if ( Directory.Exists(gdbname) ) { Directory.Delete(gdbname,true); }
 
@@ -55,17 +55,17 @@ class FileGDBEXP
                 objidFD.Type = FieldType.fieldTypeOID;
                 fielddefs.Add(objidFD);                              
 
-                foreach (DataColumn dummyc in Dtabl.Columns)
+                foreach (DataColumn DCol in Dtabl.Columns)
                 {
                     // Columns starting with "_" are internal coordinate links and never become
                     // fields.
-                    if (!dummyc.ColumnName.StartsWith("_"))
+                    if (!DCol.ColumnName.StartsWith("_"))
                     {                       
                         FieldDef field = new FieldDef();
-                        field.Name = dummyc.ColumnName;
+                        field.Name = DCol.ColumnName;
                         // Types other than these five leave the field without a type yet still add
                         // it, while CopyDataFields writes no value for them.
-                        switch (dummyc.DataType.ToString())
+                        switch (DCol.DataType.ToString())
                         {
                             case "System.Double":
                                 field.Type = FieldType.fieldTypeDouble;
@@ -87,12 +87,12 @@ class FileGDBEXP
                                 // String field length is the longest non-null value in this
                                 // column, e.g. values "ab" and "abcde" give length 5; an all-null
                                 // or empty column gives 0.
-                                foreach (DataRow ExtCleaner in Dtabl.Rows)
+                                foreach (DataRow DRow in Dtabl.Rows)
                                 {
-                                    AssignO = ExtCleaner[dummyc.ColumnName];
+                                    AssignO = DRow[DCol.ColumnName];
                                     if (!Convert.IsDBNull(AssignO))
                                     {
-                                        CalcStr = StringCast(ExtCleaner[dummyc.ColumnName]);
+                                        CalcStr = StringCast(DRow[DCol.ColumnName]);
                                         MaxCnt = Math.Max(MaxCnt, CalcStr.Length);
                                     }
                                 }
@@ -145,23 +145,23 @@ class FileGDBEXP
                 // Store the Delete name for either deletion or compact
                 DeletedName.Add(DeleteName);
 
-                Table table2 = gdb.CreateTable(DefOrig);
+                Table layerTable = gdb.CreateTable(DefOrig);
                 // Load-only mode is held on for the bulk inserts and switched off before closing.
-                table2.LoadOnlyMode(true);
+                layerTable.LoadOnlyMode(true);
                 switch (Shap)
                 {
                     case "Point":                      
                         foreach (DataRow DRow in Dtabl.Rows)
                         {
                             // Insert Shape
-                            Row row = table2.CreateRowObject();                            
+                            Row row = layerTable.CreateRowObject();                            
                             // _CRDBEG_ and _CRDEND_ are inclusive bounds into the shared _ALLPTS_
                             // coordinate table, so each line or polygon owns the consecutive
                             // records from begin through end.
                             long BeginID = Convert.ToInt32(DRow["_CRDBEG_"]);                            
-                            DataRow Geomet = points.Select("I = '" + BeginID + "'")[0];
-                            double Pt_X = Convert.ToDouble(Geomet["X"]);
-                            double Pt_Y = Convert.ToDouble(Geomet["Y"]);
+                            DataRow CoordRow = points.Select("I = '" + BeginID + "'")[0];
+                            double Pt_X = Convert.ToDouble(CoordRow["X"]);
+                            double Pt_Y = Convert.ToDouble(CoordRow["Y"]);
 
                             Point pt = new Point(Pt_X, Pt_Y);                          
                             PointShapeBuffer ptGeom = new PointShapeBuffer();
@@ -171,7 +171,7 @@ class FileGDBEXP
 
                             // Insert Attribute
                             CopyDataFields(DRow, row);
-                            table2.Insert(row);
+                            layerTable.Insert(row);
                         }
                         break;
 
@@ -179,15 +179,15 @@ class FileGDBEXP
                         foreach (DataRow DRow in Dtabl.Rows)
                         {
                             long BeginID = Convert.ToInt32(DRow["_CRDBEG_"]);                            
-                            long EndtID = Convert.ToInt32(DRow["_CRDEND_"]);
+                            long EndID = Convert.ToInt32(DRow["_CRDEND_"]);
 
                             // Rows come back in the order Select yields them, and vertices are
                             // written in that order, so the coordinate records must be stored in
                             // drawing order.
-                            DataRow[] CoordRows = points.Select("I >= " + BeginID + " AND I <= " + EndtID);
+                            DataRow[] CoordRows = points.Select("I >= " + BeginID + " AND I <= " + EndID);
                             
                             MultiPartShapeBuffer LineGeom = new MultiPartShapeBuffer();
-                            Row row = table2.CreateRowObject();
+                            Row row = layerTable.CreateRowObject();
                             
                             // One part holding every vertex; Setup sizes the Points and Parts
                             // arrays that are filled below.
@@ -195,10 +195,10 @@ class FileGDBEXP
 
                             Point[] pts = LineGeom.Points;
                             long i = 0;
-                            foreach (DataRow Geomet in CoordRows)
+                            foreach (DataRow CoordRow in CoordRows)
                             {
-                                double Pt_X = Convert.ToDouble(Geomet["X"]);
-                                double Pt_Y = Convert.ToDouble(Geomet["Y"]);
+                                double Pt_X = Convert.ToDouble(CoordRow["X"]);
+                                double Pt_Y = Convert.ToDouble(CoordRow["Y"]);
                                 pts[i] = new Point(Pt_X, Pt_Y);
                                 i++;
                             }
@@ -214,7 +214,7 @@ class FileGDBEXP
                             row.SetGeometry(LineGeom);
 
                             CopyDataFields(DRow, row);
-                            table2.Insert(row);
+                            layerTable.Insert(row);
                         }                        
                         break;
 
@@ -222,21 +222,21 @@ class FileGDBEXP
                         foreach (DataRow DRow in Dtabl.Rows)
                         {
                             long BeginID = Convert.ToInt32(DRow["_CRDBEG_"]);
-                            long EndtID = Convert.ToInt32(DRow["_CRDEND_"]);
+                            long EndID = Convert.ToInt32(DRow["_CRDEND_"]);
 
-                            DataRow[] CoordRows = points.Select("I >= " + BeginID + " AND I <= " + EndtID);
+                            DataRow[] CoordRows = points.Select("I >= " + BeginID + " AND I <= " + EndID);
 
                             MultiPartShapeBuffer PolyGeom = new MultiPartShapeBuffer();
-                            Row row = table2.CreateRowObject();
+                            Row row = layerTable.CreateRowObject();
 
                             PolyGeom.Setup(ShapeType.shapePolygon, 1, CoordRows.Length);
 
                             Point[] pts = PolyGeom.Points;
                             long i = 0;
-                            foreach (DataRow Geomet in CoordRows)
+                            foreach (DataRow CoordRow in CoordRows)
                             {
-                                double Pt_X = Convert.ToDouble(Geomet["X"]);
-                                double Pt_Y = Convert.ToDouble(Geomet["Y"]);
+                                double Pt_X = Convert.ToDouble(CoordRow["X"]);
+                                double Pt_Y = Convert.ToDouble(CoordRow["Y"]);
                                 pts[i] = new Point(Pt_X, Pt_Y);
                                 i++;
                             }
@@ -253,27 +253,27 @@ class FileGDBEXP
 
                             CopyDataFields(DRow, row);
 
-                            table2.Insert(row);
+                            layerTable.Insert(row);
 
                         }
                         break;
                 }
 
-                table2.LoadOnlyMode(false);
-                table2.Close();
+                layerTable.LoadOnlyMode(false);
+                layerTable.Close();
             }
             
             gdb.Close();
 
             // Cleanup code, just to make sure no extras names
-            Geodatabase cleab = Geodatabase.Open(gdbname);
-            foreach (string DDOODD in DeletedName)
+            Geodatabase cleanGdb = Geodatabase.Open(gdbname);
+            foreach (string DelName in DeletedName)
             {
                 // Table paths are rooted, hence the leading backslash.
-                cleab.Delete(@"\" + DDOODD,"Table");
+                cleanGdb.Delete(@"\" + DelName,"Table");
             }
-            cleab.CompactDatabase();
-            cleab.Close();
+            cleanGdb.CompactDatabase();
+            cleanGdb.Close();
 
             Console.Write(DateTime.Now.Subtract(StartTime).TotalSeconds.ToString("0.0000 Seconds"));
         }
@@ -292,10 +292,10 @@ class FileGDBEXP
         double xMax = double.MinValue;
         double yMax = double.MinValue;
 
-        foreach (DataRow aTWat in RowCol)
+        foreach (DataRow CoordRow in RowCol)
         {
-            double X = Convert.ToDouble(aTWat["X"]);
-            double Y = Convert.ToDouble(aTWat["Y"]);
+            double X = Convert.ToDouble(CoordRow["X"]);
+            double Y = Convert.ToDouble(CoordRow["Y"]);
            
             xMin = Math.Min(xMin, X);
             yMin = Math.Min(yMin, Y);
@@ -357,8 +357,8 @@ class FileGDBEXP
         if( Suffix != null ) { rstr += Suffix; } else
         {
             Random rnd = new Random();
-            int month = rnd.Next(0, 99);
-            rstr += string.Format("{00}", month);
+            int number = rnd.Next(0, 99);
+            rstr += string.Format("{00}", number);
         }
         return rstr;
     }
