@@ -83,7 +83,6 @@ class FileGDBEXP
                                 field.Type = FieldType.fieldTypeString;
                                 int MaxCnt = 0;
                                 object AssignO = null;
-                                string CalcStr = "";
                                 // String field length is the longest non-null value in this
                                 // column, e.g. values "ab" and "abcde" give length 5; an all-null
                                 // or empty column gives 0.
@@ -92,8 +91,7 @@ class FileGDBEXP
                                     AssignO = DRow[DCol.ColumnName];
                                     if (!Convert.IsDBNull(AssignO))
                                     {
-                                        CalcStr = StringCast(DRow[DCol.ColumnName]);
-                                        MaxCnt = Math.Max(MaxCnt, CalcStr.Length);
+                                        MaxCnt = Math.Max(MaxCnt, StringCast(AssignO).Length);
                                     }
                                 }
                                 field.Length = MaxCnt;
@@ -303,7 +301,7 @@ class FileGDBEXP
             yMax = Math.Max(yMax, Y);
         }
 
-        return Tuple.Create<double, double, double, double>(xMin, yMin, xMax, yMax);
+        return Tuple.Create(xMin, yMin, xMax, yMax);
     }
 
     /// <summary>
@@ -325,7 +323,7 @@ class FileGDBEXP
                         // A null in a number column is written as 0.
                         if (!Convert.IsDBNull(AssignO))
                         {
-                            GeoRow.SetDouble(VarCol.ColumnName, Convert.ToDouble(DatRow[VarCol.ColumnName]));
+                            GeoRow.SetDouble(VarCol.ColumnName, Convert.ToDouble(AssignO));
                         }
                         else
                         {
